@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Logging;
 using static Fenrilin.User.UserStateRepository;
-using Fenrilin.Messages.Login;
 using Fenrilin.Api;
-using Fenrilin.Users.Private.Login;
 using Fenrilin.UI;
 using Fenrilin.Api.Contracts.Data;
 using Fenrilin.Events;
@@ -11,7 +9,6 @@ using Fenrilin.User;
 using Fenrilin.Framework.Events;
 using Fenrilin.Services;
 using Fenrilin.Api.Contracts;
-using Fenrilin.Users.Details;
 
 namespace Fenrilin.Commands;
 

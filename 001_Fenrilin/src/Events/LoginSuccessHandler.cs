@@ -3,7 +3,6 @@ using Fenrilin.Commands;
 using Fenrilin.Events.Analytics;
 using Fenrilin.Framework.Events;
 using Fenrilin.Framework.UI;
-using Fenrilin.Logging;
 using Fenrilin.Messaging;
 using Fenrilin.Services;
 using Fenrilin.UI;

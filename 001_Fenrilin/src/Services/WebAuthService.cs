@@ -1,6 +1,6 @@
 using Fenrilin.Api;
 using Fenrilin.Api.Contracts;
-using Fenrilin.Api.Contracts.ApiRoutes.CheckEmail;
+using static Fenrilin.Api.Contracts.ApiRoutes.CheckEmail;
 using Fenrilin.Api.Contracts.Data;
 using Fenrilin.Api.Contracts.Enums;
 using Microsoft.Extensions.Caching.Memory;

@@ -7,6 +7,11 @@ namespace Fenrilin.Services;
 /// </summary>
 public class WebNavigationService : INavigationService
 {
+    public WebNavigationService(FenrilinApp app)
+    {
+        App = app;
+    }
+
     public void NavigateToUrl(string url)
     {
     }

@@ -39,7 +39,7 @@ public class FenrilinApp : StatefulApp<FenrilinState>
 
 	public string? InitialNavigationKey { get; set; }
 
-	private SubscriptionSettings? subscriptionSettings;
+	private SubscriptionSettings? subscriptionSettings = Api.Contracts.SubscriptionSettings.Empty;
 	public SubscriptionSettings? SubscriptionSettings
 	{
 		get => subscriptionSettings;
@@ -52,6 +52,11 @@ public class FenrilinApp : StatefulApp<FenrilinState>
 		}
 	}
 	#endregion
+
+	public FenrilinApp(ILogger<FenrilinApp> logger) : base(new FenrilinState(), logger)
+	{
+		CurrentPageChanged += OnCurrentPageChanged;
+	}
 
 	private void OnCurrentPageChanged(PageState pageState)
 	{
@@ -78,6 +83,7 @@ public class FenrilinApp : StatefulApp<FenrilinState>
 				UpgradeState => typeof(Fenrilin.UI.MenuPages.UpgradePage),
 				BlockedContactsState => typeof(Fenrilin.UI.MenuPages.BlockedContactsPage),
 				SettingsState => typeof(Fenrilin.UI.MenuPages.SettingsPage),
+				LoginAnotherDeviceState => typeof(Fenrilin.UI.MenuPages.LoginAnotherDevicePage),
 				AddAdditionalNumberState => typeof(Fenrilin.UI.MenuPages.AddAdditionalNumberPage),
 				HelpState => typeof(Fenrilin.UI.MenuPages.HelpPage),
 				LoginState => typeof(Fenrilin.UI.Pages.LoginPage),

@@ -1,6 +1,6 @@
 using Fenrilin.Api;
 using Fenrilin.Api.Contracts;
-using Fenrilin.Api.Contracts.ApiRoutes.UpdateUserRecord;
+using static Fenrilin.Api.Contracts.ApiRoutes.UpdateUserRecord;
 using Fenrilin.EventSourcing;
 using Fenrilin.Framework.Events;
 using Microsoft.Extensions.Logging;

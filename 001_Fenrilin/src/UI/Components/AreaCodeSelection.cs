@@ -1,6 +1,4 @@
-using Fenrilin.Framework.ComponentTransitions;
 using Fenrilin.Framework.UI;
-using Fenrilin.Geo;
 using Fenrilin.UI.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -66,7 +64,7 @@ public class AreaCodeSelection : ComponentBase
         }
         else
         {
-            _validationSuccess = true;
+            _validationSuccess = false;
         }
     }
 }

@@ -1,4 +1,3 @@
-using Fenrilin.Framework.ComponentTransitions;
 using Fenrilin.Framework.UI;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -222,7 +222,7 @@ public class Overlay : ComponentBase, IDisposable
         {
             return conversation.Name;
         }
-        if (message.ConversationRef.Type == ConversationType.Individual)
+        if (message.ConversationRef.Type == ConversationType.ExternalNumber)
         {
             return message.ConversationRef.Reference;
         }

@@ -1,8 +1,5 @@
-using Fenrilin.Api.Chats;
-using Fenrilin.Chats;
 using Fenrilin.Framework.Events;
 using Fenrilin.Framework.UI;
-using Fenrilin.Log;
 using Fenrilin.UI.Infrastructure;
 using Fenrilin.UI.Services;
 using Fenrilin.Services;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Fenrilin.UI.Components;
-using Fenrilin.UI.Domain.States;
 using Fenrilin.UI.Infrastructure;
 using Fenrilin.UI.Layouts;
 using Fenrilin.UI.Services;
@@ -101,7 +100,7 @@ namespace Fenrilin.UI.MenuPages
         /// line".
         /// </summary>
         private string? GetContactNumber(Fenrilin.Api.Contracts.ConversationInfo conversation) 
-            => conversation.Ref.Type != Fenrilin.Api.Contracts.ConversationType.Contact 
+            => conversation.Ref.Type != Fenrilin.Api.Contracts.ConversationType.ExternalNumber 
                 ? null 
                 : conversation.Ref.Reference;
 

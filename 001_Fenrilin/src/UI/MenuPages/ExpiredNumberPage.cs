@@ -283,7 +283,7 @@ namespace Fenrilin.UI.MenuPages
                     {
                         // Sent without awaiting; the wait message replaces the dialog rather than
                         // reporting an outcome.
-                        _mediator.Send(new ContactSharingToGetFreeNumberCommand(EmailAddresses: emails, OldNumber: oldNumber));
+                        _mediator.Send(new ContactSharingToGetFreeNumberCommand(Emails: emails, Number: oldNumber));
                         _dialog.ShowMessage("Please wait while we are processing your request.");
                     })));
                     dialog.AddAttribute(61, "class", "px-2 py-1 rounded bg-gradient-to-br from-orange-light to-orange-dark text-center text-white text-sm");

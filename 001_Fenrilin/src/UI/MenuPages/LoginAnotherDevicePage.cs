@@ -1,6 +1,4 @@
 using Fenrilin.Infrastructure;
-using Fenrilin.Infrastructure.Components;
-using Fenrilin.UI.Events;
 using Fenrilin.UI.Layouts;
 using Fenrilin.User.Services;
 using Microsoft.AspNetCore.Components;

@@ -122,12 +122,12 @@ public class UpgradePage : FenrilinPage<UpgradeState>
     {
         // Formatting is pinned to en-US so prices always show in US dollar form, whatever the
         // device culture is.
-        return string.Format(new CultureInfo("en-US"), "{0:C}", _subscriptions.FindProductPriceForInAppPurchase(period: 1));
+        return string.Format(new CultureInfo("en-US"), "{0:C}", _subscriptions.FindProductPriceForInAppPurchase(months: 1));
     }
     
     string GetYearlyPrice()
     {
-        return string.Format(new CultureInfo("en-US"), "{0:C}", _subscriptions.FindProductPriceForInAppPurchase(period: 12));
+        return string.Format(new CultureInfo("en-US"), "{0:C}", _subscriptions.FindProductPriceForInAppPurchase(months: 12));
     }
     
     /// <summary>

@@ -401,7 +401,7 @@ namespace Fenrilin.UI.Pages
             // Clears an attachment left over from a previous visit, so it cannot be sent into this
             // conversation.
             _attachedMedia = null;
-            _mediator.Send(new PullIncomingMessagesCommand(fromServer: false));
+            _mediator.Send(new PullIncomingMessagesCommand(ShowNewMessagesNotification: false));
 
 
             if (Conversation.HasUnreadMessages && App.NavigationState is ChatState)
@@ -480,7 +480,7 @@ namespace Fenrilin.UI.Pages
         {
             // P2P conversations can still send without a phone number. Every other type gets the
             // expired-number prompt instead, and whatever is being sent stays in place.
-            if (!App.User.UserState.PhoneNumbers.Any() && State.Conversation.Type != ConversationType.P2P)
+            if (!App.User.UserState.PhoneNumbers.Any() && State.Conversation.Type != ConversationType.User)
             {
                 _dialogService.ShowDialog(builder =>
                 {

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Fenrilin.Api.Contracts;
-using Fenrilin.Api.Contracts.ApiRoutes.InitializeApp;
+using static Fenrilin.Api.Contracts.ApiRoutes.InitializeApp;
 using Fenrilin.Api.Contracts.Data;
 using Fenrilin.Api.Contracts.Enums;
 using Fenrilin.Commands;
@@ -95,12 +95,12 @@ public class LoginPage : FenrilinPage<LoginState>
                 if (State.Step == LoginStep.Initial)
                 {
                     __builder.OpenElement(9, "div");
-                    __builder.AddAttribute(10, "class", $"flex flex-col w-full h-full text-[0.85rem] {((App.State.DevicePlatform == DevicePlatform.Ios) ? "space-y-2 px-6 pb-1" : "space-y-4 p-6")} items-center justify-between rounded-2xl");
+                    __builder.AddAttribute(10, "class", $"flex flex-col w-full h-full text-[0.85rem] {((App.State.DevicePlatform == DevicePlatform.iOS) ? "space-y-2 px-6 pb-1" : "space-y-4 p-6")} items-center justify-between rounded-2xl");
                     __builder.AddMarkupContent(11, "<div class=\"w-full\"><img src=\"_content/Fenrilin/images/logo.png\" class=\"mx-auto w-1/2\"></div>\n            ");
                     __builder.AddMarkupContent(12, "<p class=\"leading-[1.1rem]\">\n                Fenrilin provides you with a forever free, separate. dedicated telephone number in your area code so you can message others without sharing your primary mobile number.\n                Using the Fenrilin app on your existing smartphone, you can anonymously send and receive SMS & MMS messages to anyone in the US and Canada.\n            </p>\n            ");
                     __builder.AddMarkupContent(13, "<ul class=\"text-[0.75rem] list-disc\"><li>YES! <a href=\"https://support.example/kb/article/602-how-do-i-keep-it-forever-free/\" class=\"font-semibold underline text-[#FF9050]\" target=\"_blank\" rel=\"noopener noreferrer\">Forever free</a></li>\n                <li>YES! <a href=\"https://support.example/kb/article/611-how-does-it-keep-me-anonymous/\" class=\"font-semibold underline text-[#FF9050]\" target=\"_blank\" rel=\"noopener noreferrer\">Anonymous</a></li>\n                <li>YES! <a href=\"https://support.example/kb/article/612-does-it-allow-you-to-choose-an-area-code/\" class=\"font-semibold underline text-[#FF9050]\" target=\"_blank\" rel=\"noopener noreferrer\">Your area code</a></li>\n                <li>YES! <a href=\"https://support.example/kb/article/613-do-texts-include-delivery-confirmation/\" class=\"font-semibold underline text-[#FF9050]\" target=\"_blank\" rel=\"noopener noreferrer\">Delivery confirmation</a></li>\n                <li>NO! <a href=\"https://support.example/kb/article/614-does-it-display-ads/\" class=\"font-semibold underline text-[#FF9050]\" target=\"_blank\" rel=\"noopener noreferrer\">Annoying ads</a></li>\n                <li>NO! <a href=\"https://support.example/kb/article/615-does-it-share-your-private-information/\" class=\"font-semibold underline text-[#FF9050]\" target=\"_blank\" rel=\"noopener noreferrer\">Sharing your private information</a></li></ul>\n\n            ");
                     __builder.OpenElement(14, "p");
-                    __builder.AddAttribute(15, "class", $"font-bold text-center {((App.State.DevicePlatform == DevicePlatform.Ios) ? "tracking-tighter" : "")}");
+                    __builder.AddAttribute(15, "class", $"font-bold text-center {((App.State.DevicePlatform == DevicePlatform.iOS) ? "tracking-tighter" : "")}");
                     __builder.AddMarkupContent(16, "\n                Enter your email address below to continue\n            ");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(17, "\n\n            ");

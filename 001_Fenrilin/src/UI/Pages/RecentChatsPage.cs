@@ -2,13 +2,11 @@ using System;
 using Fenrilin.Api.Contracts;
 using Fenrilin.Framework.UI;
 using Fenrilin.Infrastructure;
-using Fenrilin.Infrastructure.Extensions;
 using Fenrilin.Services;
 using Fenrilin.UI.Components;
 using Fenrilin.UI.Infrastructure;
 using Fenrilin.UI.Layouts;
 using Fenrilin.UI.Services;
-using Fenrilin.UI.Support;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -228,5 +226,5 @@ public class RecentChatsPage : FenrilinPage<RecentChatsState>
     private DialogService _dialogService { get; set; } = default!;
 
     [Inject]
-    private Services.IClipboardService _clipboardService { get; set; } = default!;
+    private Fenrilin.Services.IClipboardService _clipboardService { get; set; } = default!;
 }

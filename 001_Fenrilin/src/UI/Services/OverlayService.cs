@@ -6,10 +6,6 @@ using Fenrilin.Infrastructure;
 namespace Fenrilin.UI.Services
 {
     /// <summary>
-    /// Continuation may be null, because every derived overlay defaults it to null.
-    /// </summary>
-    public abstract record Overlay(Action Continuation);
-    /// <summary>
     /// Not an Overlay, so it carries no continuation.
     /// </summary>
     public record NewMessageBadge(Message Message);

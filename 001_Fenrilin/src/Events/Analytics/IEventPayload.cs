@@ -1,0 +1,7 @@
+namespace Fenrilin.Events.Analytics;
+
+public interface IEventPayload
+{
+    string EventName { get; }
+    Dictionary<string, string> GetPayload();
+}

@@ -1,0 +1,20 @@
+using Fenrilin.Api.Contracts;
+using Fenrilin.Framework.Events;
+using Fenrilin.UI;
+
+namespace Fenrilin.User;
+
+/// <summary>
+/// The server has accepted this record; it becomes the app's user.
+/// </summary>
+public record UpdateUserRecordState(UserRecord UserRecord) : ICommand
+{
+    private record Handler(FenrilinApp App) : IMessageHandler<UpdateUserRecordState>
+    {
+        public Task HandleAsync(UpdateUserRecordState e)
+        {
+            App.UpdateState(s => s with { User = e.UserRecord });
+            return Task.CompletedTask;
+        }
+    }
+}
