@@ -1,17 +1,11 @@
-using Android.OS;
 using Fenrilin.Billing;
 using Fenrilin.Contacts;
-using Fenrilin.Maui.Attributes;
 using Fenrilin.Maui.Billing;
 using Fenrilin.Maui.Services;
-using Fenrilin.Maui.Services.Aggregates;
-using Fenrilin.Maui.ViewModels;
 using Fenrilin.Notifications;
 using Fenrilin.Services;
 using Fenrilin.Storage;
 using Fenrilin.UI;
-using Fenrilin.UI.Aggregates;
-using Fenrilin.UI.Views;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -47,14 +41,12 @@ public static class MauiProgram
          .UseMauiApp<MauiApp>()
          .ConfigureLifecycleEvents(lifecycle =>
          {
-            // This runs when the lifecycle callback is registered, so App must already be built by
-            // then or this resolve fails on a null App.
-            var app = App.Services.GetService<FenrilinApp>();
-
             lifecycle.AddAndroid(android =>
             {
                android.OnBackPressed(activity =>
                {
+                  // Resolved at the back press itself, by which time App has been built and set.
+                  var app = App.Services.GetService<FenrilinApp>();
 
                   // Returning true marks the back press as handled, so the activity is not closed
                   // by the system; navigation stays inside the app.
@@ -123,7 +115,7 @@ public static class MauiProgram
             platform = Fenrilin.Api.Contracts.Enums.DevicePlatform.Android;
             break;
          case "iOS":
-            platform = Fenrilin.Api.Contracts.Enums.DevicePlatform.IOS;
+            platform = Fenrilin.Api.Contracts.Enums.DevicePlatform.iOS;
             break;
          // Any platform other than Android or iOS is reported to the app core as Desktop.
          default:

@@ -19,7 +19,7 @@ public class ContactPicker : IContactPickerService
 
         return contact != null
             ? PermissionGuardedResult<PhoneContact>.Granted(PhoneContactFromAndroidContact(contact))
-            : PermissionGuardedResult<PhoneContact>.Granted();
+            : PermissionGuardedResult<PhoneContact>.Granted(null);
     }
 
     public async Task<PermissionGuardedResult<PhoneContact[]>> GetAllAsync()

@@ -1,3 +1,4 @@
+using Android.App;
 using Android.Gms.Extensions;
 using Android.Gms.Tasks;
 using Android.OS;

@@ -18,7 +18,7 @@ public class MainApplication : MauiApplication
     {
     }
 
-    protected override MauiApp CreateMauiApp()
+    protected override Microsoft.Maui.Hosting.MauiApp CreateMauiApp()
     {
         // The type arguments pick the Android service implementations.
         return MauiProgram.CreateMauiApp<
