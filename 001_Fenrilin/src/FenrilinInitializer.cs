@@ -75,7 +75,7 @@ public class FenrilinInitializer
 
     /// <summary>
     /// On the first launch after an install, tokens left by an earlier install are dropped rather
-    /// than restored.
+    /// than restored. Without a session the login page shows.
     /// </summary>
     public async Task Start(DevicePlatform platform, bool isVirtual, bool isFirstLaunch)
     {
@@ -97,10 +97,7 @@ public class FenrilinInitializer
             {
                 _logger.LogInformation("Session restored");
                 await _mediator.SendAndWait(new LoginSuccessEvent(accessToken, refreshToken!, _app.User, false));
-                return;
             }
         }
-
-        _app.NavigateTo<LoginState>();
     }
 }

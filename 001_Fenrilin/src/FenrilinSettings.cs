@@ -11,4 +11,5 @@ public class FenrilinSettings
     public string LocalDatabasePath { get; set; } = "";
     public string WebRootPath { get; set; } = "";
     public string DefaultProfile { get; set; } = "";
+    public string FirebaseAppDomain { get; set; } = "";
 }

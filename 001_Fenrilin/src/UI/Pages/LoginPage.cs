@@ -333,7 +333,7 @@ public class LoginPage : FenrilinPage<LoginState>
                 }
                 else
                 {
-                    State =  new LoginState(LoginStep.AreaCodeSelection, _userEmail, loginRequest);
+                    State =  new LoginState(LoginStep.TermsOfService, _userEmail, loginRequest);
                 }
             }
         }
