@@ -78,8 +78,9 @@ public static class Program
             return Results.Ok();
         });
         app.MapGet(GetSubscriptionSettings.Route, (StubSettings stubSettings) => Json(stubSettings.SubscriptionSettings));
-        app.MapGet("/media/{id}", (string id, Store store) =>
-            store.GetMedia(id) is { } media ? Results.File(media.Content, media.ContentType) : Results.NotFound());
+        // A media URL ends in "___" and the file's name, which the chat shows and checks for images.
+        app.MapGet("/media/{file}", (string file, Store store) =>
+            store.GetMedia(file.Split("___")[0]) is { } media ? Results.File(media.Content, media.ContentType) : Results.NotFound());
 
         // Routes for a signed-in user: the access token in X-API-Key or "Authorization: Bearer".
         var user = app.MapGroup("").AddEndpointFilter(async (context, next) =>
@@ -144,7 +145,7 @@ public static class Program
             using var content = new MemoryStream();
             await file.CopyToAsync(content);
             var id = store.StoreMedia(content.ToArray(), file.ContentType);
-            return Json(new UploadMediaBlob.UploadMediaBlobResponse($"{context.Request.Scheme}://{context.Request.Host}/media/{id}"));
+            return Json(new UploadMediaBlob.UploadMediaBlobResponse($"{context.Request.Scheme}://{context.Request.Host}/media/{id}___{Uri.EscapeDataString(file.FileName)}"));
         });
         user.MapPost(SyncMessages.Route, async (HttpContext context, Store store) =>
             Json(new SyncMessages.SyncMessagesResponse(store.Sync(UserId(context), (await Read<SyncMessages.SyncMessagesRequest>(context.Request)).From))));
