@@ -1,6 +1,4 @@
-using System.Collections.Immutable;
 using Fenrilin.Api.Contracts;
-using Fenrilin.EventSourcing;
 using Fenrilin.Framework.Events;
 using Fenrilin.Framework.UI;
 using Fenrilin.UI;

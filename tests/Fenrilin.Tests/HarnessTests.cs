@@ -2,7 +2,6 @@
 // the web start builds it, and tiny in-memory doubles of the browser-only services.
 using Bunit;
 using Bunit.Rendering;
-using Microsoft.AspNetCore.Components.Web;
 using Fenrilin.Api;
 using Fenrilin.Api.Contracts.Enums;
 using Fenrilin.ApiStub;
@@ -125,7 +124,7 @@ public sealed class Client : IAsyncDisposable
         var request = Stub.Store.VerifySignInLink(link);
         request.PreferredAreaCode = areaCode!;
         Assert.True(await Mediator.SendQuery(new RequestLoginCommand(request)));
-        await Wait.Until(() => App.NavigationState is ChatState || App.NavigationState is not LoginState && Dialogs.NewMessageBadge != null);
+        await Wait.Until(() => App.NavigationState is ChatState || App.NavigationState is not (null or LoginState) && Dialogs.NewMessageBadge != null);
     }
 
     /// <summary>Renders the components side by side, as the root component shows a page with the Overlay.</summary>
@@ -151,23 +150,15 @@ public sealed class Client : IAsyncDisposable
 
 public static class Wait
 {
-    public static async Task Until(Func<bool> condition, int milliseconds = 5000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the condition");
-            await Task.Delay(20);
-        }
-    }
+    public static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
 
-    public static async Task Until(Func<Task<bool>> condition, int milliseconds = 5000)
+    public static async Task Until(Func<Task<bool>> condition)
     {
-        var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        var deadline = DateTime.UtcNow.AddSeconds(5);
         while (!await condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the condition");
-            await Task.Delay(50);
+            await Task.Delay(20);
         }
     }
 
@@ -206,7 +197,7 @@ public class BrowserDouble : IClipboardService, IEmailService, ISystemIntentServ
 {
     public List<string> Calls { get; } = new();
     public Task CopyToClipboard(string text) => Record($"clipboard:{text}");
-    public Task<string> ReadFromClipboard() => Task.FromResult(Calls.LastOrDefault() ?? "");
+    public Task<string> ReadFromClipboard() => Task.FromResult("");
     public Task TryComposeEmail(string subject, params string[] recipients) => Record($"mailto:{string.Join(',', recipients)}");
     public Task SharePlainText(string subject, string text) => Record($"share:{text}");
     private Task Record(string call)

@@ -1,6 +1,5 @@
 // One test per job of ../shared/jobs.md, through the services FenrilinInitializer registers, the
 // web start's host services and the API stand-in.
-using System.Text.RegularExpressions;
 using Bunit;
 using Fenrilin.Api.Contracts;
 using Fenrilin.Api.Contracts.Formatters;
@@ -17,6 +16,7 @@ using Fenrilin.UI.Components;
 using Fenrilin.UI.MenuPages;
 using Fenrilin.UI.Pages;
 using Fenrilin.User;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -65,25 +65,27 @@ public class JobTests(StubFixture stub, ExpiringStubFixture expiring)
         var cut = a.RenderLoginPage();
         await cut.TapAsync("Free: Anonymous");
         Assert.Equal("Anonymous", a.Storage["preffered-tier-questionnaire-completed"]);
-
         var email = StubFixture.NewEmail();
         await Wait.Retry(() => cut.Find("input[type=email]").InputAsync(email));
         await cut.TapAsync("Continue");
         var mailing = Assert.Single(a.Ctx.JSInterop.Invocations, i => i.Identifier == "firebase.signinWithEmailLink");
         Assert.Equal(email, mailing.Arguments[0]);
         var link = stub.Store.SendSignInLink(email, (string)mailing.Arguments[1]!); // what the sign-in stand-in's script does
-        a.Mediator.Send(new EmailLinkReceivedEvent(link)); // the mailed link is opened
-        await Wait.Until(() => a.Ctx.JSInterop.Invocations.Any(i => i.Identifier == "firebase.verifyEmailLink"));
-        await ((WebAuthService)a.Get<IAuthService>()).VerifySuccess(JsonConvert.SerializeObject(stub.Store.VerifySignInLink(link)));
 
+        await using var opened = new Client(stub, a.Storage); // the mailed link opens the web app again
+        opened.Get<NavigationManager>().NavigateTo(link);
+        await opened.Start();
+        cut = opened.RenderLoginPage();
+        await Wait.Until(() => opened.Ctx.JSInterop.Invocations.Any(i => i.Identifier == "firebase.verifyEmailLink"));
+        await ((WebAuthService)opened.Get<IAuthService>()).VerifySuccess(JsonConvert.SerializeObject(stub.Store.VerifySignInLink(link)));
         await cut.TapAsync("Accept");
         await Wait.Retry(() => cut.Find("input[type=text]").ChangeAsync("212"));
         await cut.TapAsync("Continue");
 
-        await Wait.Until(() => a.App.NavigationState is RecentChatsState);
-        Assert.StartsWith("212", a.Number);
-        cut.WaitForAssertion(() => Assert.Contains($"Your Fenrilin forever free second number, {PhoneNumberFormatter.FormatAsPhoneNumber(a.Number)}", cut.Markup));
-        await Wait.Until(() => a.App.MessageContainer["support"].Messages.Any(m => m.Direction == MessageDirection.Incoming));
+        await Wait.Until(() => opened.App.NavigationState is RecentChatsState);
+        Assert.StartsWith("212", opened.Number);
+        cut.WaitForAssertion(() => Assert.Contains($"Your Fenrilin forever free second number, {PhoneNumberFormatter.FormatAsPhoneNumber(opened.Number)}", cut.Markup));
+        await Wait.Until(() => opened.App.MessageContainer["support"].Messages.Any(m => m.Direction == MessageDirection.Incoming));
     }
 
     [Fact]
@@ -327,27 +329,32 @@ public class JobTests(StubFixture stub, ExpiringStubFixture expiring)
     }
 
     [Fact]
-    public async Task Job17_IntentCommandsReferralPushTokenResumeAndBackButton()
+    public async Task Job17_AndroidIntentsSignInByTheLinkOpenTheNotifiedChatRegisterPushAndResume()
     {
         await using var b = await stub.SignedIn();
-        await using var a = new Client(stub);
-        await a.Mediator.SendAndWait(new ReceiveReferralLink("https://app-links.example/install?referral=friend42"));
-        await a.Mediator.SendAndWait(new TryOpenConversationCommand("support")); // a notification tapped before sign-in
-        await a.SignIn(StubFixture.NewEmail());
-        Assert.Equal("friend42", a.App.State.InstallReferrer);
-        Assert.Equal(ConversationRef.Support, Assert.IsType<ChatState>(a.App.NavigationState).Conversation);
+        await using var c = await stub.SignedIn();
+        await using var phone = new Client(stub); // b's account on a second device
+        await phone.Start();
+        var cut = phone.RenderLoginPage();
+        await phone.Mediator.SendAndWait(new ReceiveReferralLink("https://app-links.example/install?referral=friend42"));
+        await phone.Mediator.SendAndWait(new TryOpenConversationCommand("support")); // a tapped notification
+        var link = stub.Store.SendSignInLink(b.App.User.UserState.Email, "https://app-links.example/login?verifyLink=1");
+        phone.Mediator.Send(new EmailLinkReceivedEvent(link));
+        await Wait.Until(() => phone.Ctx.JSInterop.Invocations.Any(i => i.Identifier == "firebase.verifyEmailLink"));
+        await ((WebAuthService)phone.Get<IAuthService>()).VerifySuccess(JsonConvert.SerializeObject(stub.Store.VerifySignInLink(link)));
 
-        a.Get<INavigationService>().NavigateTo("#SettingsState"); // a push command's navigation key
-        a.App.NavigateBack();
-        Assert.IsType<ChatState>(a.App.NavigationState);
+        await Wait.Until(() => phone.App.NavigationState is ChatState);
+        Assert.Equal(ConversationRef.Support, ((ChatState)phone.App.NavigationState!).Conversation);
+        Assert.Equal((b.UserId, "friend42"), (phone.UserId, phone.App.State.InstallReferrer));
+        phone.Get<INavigationService>().NavigateTo("#SettingsState"); // a push command's navigation key
+        phone.App.NavigateBack();
+        Assert.IsType<ChatState>(phone.App.NavigationState);
 
-        await a.Mediator.SendAndWait(new AddPushNotificationTokenCommand("push-token-1"));
-        Assert.Contains("push-token-1", (await a.Api.GetUserRecordAsync()).PushNotificationTokens);
-
-        var toA = await b.Get<UserStateRepository>().AddConversation(b.App.User, "A", a.Number);
-        await b.Api.SendMessageAsync(new Message(Guid.NewGuid().ToString(), toA.Ref, MessageDirection.Outgoing, "wake up",
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
-        await a.Mediator.SendAndWait(new AppResumedCommand());
-        await Wait.Until(() => a.App.MessageContainer[b.UserId].Messages.Any(m => m.Content == "wake up"));
+        await phone.Mediator.SendAndWait(new AddPushNotificationTokenCommand("push-token-1"));
+        Assert.Contains("push-token-1", (await b.Api.GetUserRecordAsync()).PushNotificationTokens);
+        var toB = await c.Get<UserStateRepository>().AddConversation(c.App.User, "B", b.Number);
+        await c.Api.SendMessageAsync(new Message("wake-1", toB.Ref, MessageDirection.Outgoing, "wake up", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+        await phone.Mediator.SendAndWait(new AppResumedCommand());
+        await Wait.Until(() => phone.App.MessageContainer[c.UserId].Messages.Any(m => m.Content == "wake up"));
     }
 }
