@@ -16,11 +16,11 @@ public class Mediator
     private readonly ILookup<Type, Type> _handlers;
     private readonly ConcurrentDictionary<Subscription, byte> _subscriptions = new();
 
-    public Mediator(IServiceProvider services, ILogger<Mediator> logger, IEnumerable<Assembly> assemblies)
+    private Mediator(IServiceProvider services, ILogger<Mediator> logger, ILookup<Type, Type> handlers)
     {
         _services = services;
         _logger = logger;
-        _handlers = FindHandlers(assemblies).ToLookup(h => h.MessageType, h => h.HandlerType);
+        _handlers = handlers;
     }
 
     /// <summary>
@@ -29,12 +29,13 @@ public class Mediator
     /// </summary>
     public static void Register(IServiceCollection services, params Assembly[] assemblies)
     {
-        foreach (var handlerType in FindHandlers(assemblies).Select(h => h.HandlerType).Distinct())
+        var handlers = FindHandlers(assemblies).ToLookup(h => h.MessageType, h => h.HandlerType);
+        foreach (var handlerType in handlers.SelectMany(h => h).Distinct())
         {
             services.AddTransient(handlerType);
         }
 
-        services.AddSingleton(sp => new Mediator(sp, sp.GetRequiredService<ILogger<Mediator>>(), assemblies));
+        services.AddSingleton(sp => new Mediator(sp, sp.GetRequiredService<ILogger<Mediator>>(), handlers));
     }
 
     private static IEnumerable<(Type MessageType, Type HandlerType)> FindHandlers(IEnumerable<Assembly> assemblies) =>
