@@ -227,7 +227,7 @@ public class JobTests(StubFixture stub, ExpiringStubFixture expiring)
         await cut.TapAsync(PhoneNumberFormatter.FormatAsPhoneNumber(old));
 
         await Wait.Until(() => a.App.NavigationState is RecentChatsState);
-        Assert.Equal([old], (await a.Api.GetUserRecordAsync()).UserState.PhoneNumbers);
+        Assert.Equal([old], a.App.User.UserState.PhoneNumbers);
     }
 
     [Fact]

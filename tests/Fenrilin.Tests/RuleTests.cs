@@ -95,20 +95,32 @@ public class RuleTests(StubFixture stub, ExpiringStubFixture expiring)
     }
 
     [Theory]
-    [InlineData(UserSuspensionType.Disabled, typeof(ExpiredNumberState))]
-    [InlineData(UserSuspensionType.Closed, typeof(LoginState))]
-    public async Task ASuspensionOnTheServerTakesTheUserToItsPage(UserSuspensionType type, Type page)
+    [InlineData(UserSuspensionType.Disabled, typeof(ExpiredNumberState), "refresh")]
+    [InlineData(UserSuspensionType.Closed, typeof(LoginState), "update")]
+    [InlineData(UserSuspensionType.Closed, typeof(LoginState), "reload")]
+    public async Task ASuspensionOnTheServerTakesTheUserToItsPage(UserSuspensionType type, Type page, string arrival)
     {
-        await using var a = await stub.SignedIn();
-        await a.Get<IAggregateEventStore>().AppendAsync("", [new UserState.Suspended(type, null, "test")], a.App.User.UserState.Version);
+        await using var signedIn = await stub.SignedIn();
+        await signedIn.Get<IAggregateEventStore>().AppendAsync("", [new UserState.Suspended(type, null, "test")], signedIn.App.User.UserState.Version);
+        await using var reloaded = arrival == "reload" ? new Client(stub, signedIn.Storage) : null;
+        var a = reloaded ?? signedIn;
 
-        await a.Mediator.SendQuery(new RefreshUserRecordCommandQuery());
+        if (reloaded != null)
+            await reloaded.Start();
+        else if (arrival == "update")
+            await a.Get<UserStateRepository>().ChangeConversationName(a.App.User, ConversationRef.Support, "Help desk");
+        else
+            await a.Mediator.SendQuery(new RefreshUserRecordCommandQuery());
 
         Assert.IsType(page, a.App.NavigationState);
         if (type == UserSuspensionType.Closed)
         {
             Assert.Equal(LoginStep.RedirectedAfterAccountClosed, ((LoginState)a.App.NavigationState!).Step);
-            Assert.Contains("Your account has been closed", a.Render(typeof(LoginPage)).Markup);
+            var cut = a.Render(typeof(Main));
+            Assert.Contains("Your account has been closed", cut.Markup);
+            Assert.DoesNotContain("suspended", cut.Markup);
+            await cut.TapAsync("Visit support");
+            await Wait.Until(() => a.Get<NavigationManager>().Uri.Contains("account-closed"));
         }
     }
 
@@ -300,8 +312,9 @@ public class RuleTests(StubFixture stub, ExpiringStubFixture expiring)
 
         cut.WaitForAssertion(() => Assert.Contains("Your number request has been received", cut.Markup));
         await Wait.Until(() => a.App.NavigationState is RecentChatsState);
-        var record = await a.Api.GetUserRecordAsync();
+        var record = a.App.User;
         Assert.Empty(record.UserState.PhoneNumbers);
+        cut.WaitForAssertion(() => Assert.Contains("You have already requested a new number", cut.Markup));
         Assert.InRange(record.FreeNumberRequestDate!.Value, DateTime.UtcNow.AddHours(23.9), DateTime.UtcNow.AddHours(24));
     }
 

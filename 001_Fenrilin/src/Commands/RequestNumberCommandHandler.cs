@@ -12,7 +12,8 @@ public record RequestNumberCommandHandler(
 	FenrilinApp App,
 	UserStateRepository UserStateRepository,
 	DialogService DialogService,
-	ILogger<RequestNumberCommandHandler> Logger)
+	ILogger<RequestNumberCommandHandler> Logger,
+	Mediator Mediator)
 	: IMessageHandler<RequestNumberCommand>
 {
 	public async Task HandleAsync(RequestNumberCommand e)
@@ -31,7 +32,9 @@ public record RequestNumberCommandHandler(
 			{
 				await ApiService.AssignNumber(e.SpecificNumber, e.AreaCode);
 			}
-			// Reached only if the request succeeded.
+			// Reached only if the request succeeded; the refresh shows the new number or the pending
+			// request.
+			await Mediator.SendQuery(new RefreshUserRecordCommandQuery());
 			App.NavigateTo<RecentChatsState>();
 		}
 		catch (Exception ex)

@@ -40,8 +40,12 @@ public class Main : ComponentBase, IDisposable
 
         builder.OpenComponent<Overlay>(6);
         builder.CloseComponent();
-        builder.OpenComponent<LockoutPage>(7);
-        builder.CloseComponent();
+        // The login page's own dialogs (account closed) stay above the lockout notice.
+        if (App.State.SelectedPage != typeof(LoginPage))
+        {
+            builder.OpenComponent<LockoutPage>(7);
+            builder.CloseComponent();
+        }
         if (Settings.IsDevelopment)
         {
             builder.OpenComponent<DebugLogs>(8);

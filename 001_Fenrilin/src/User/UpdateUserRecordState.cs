@@ -13,7 +13,7 @@ public record UpdateUserRecordState(UserRecord UserRecord) : ICommand
     {
         public Task HandleAsync(UpdateUserRecordState e)
         {
-            App.UpdateState(s => s with { User = e.UserRecord });
+            Commands.RefreshUserRecordHandler.Apply(App, e.UserRecord);
             return Task.CompletedTask;
         }
     }
