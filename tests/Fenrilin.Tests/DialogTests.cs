@@ -68,7 +68,6 @@ public class DialogTests
 
         foreach (var (code, red) in new[] { ("12a", true), ("415", false), ("4155", true), ("", false) })
         {
-            input.Change(code);
             input.Input(code);
             Assert.Equal(red, cut.Find("input").ClassList.Contains("bg-red-400"));
         }

@@ -43,6 +43,25 @@ public class RuleTests(StubFixture stub, ExpiringStubFixture expiring)
         Assert.Equal(shown.StartsWith("please tap"), a.Ctx.JSInterop.Invocations.Any(i => i.Identifier == "firebase.signinWithEmailLink"));
     }
 
+    [Fact]
+    public async Task AnEmailCorrectedWithinAMinuteGetsItsOwnLink()
+    {
+        await using var a = new Client(stub);
+        await a.Start();
+        var cut = a.RenderLoginPage();
+
+        var emails = new[] { StubFixture.NewEmail(), StubFixture.NewEmail() };
+        foreach (var email in emails)
+        {
+            a.Dialogs.HideOverlay();
+            await Wait.Retry(() => cut.Find("input[type=email]").InputAsync(email));
+            await cut.TapAsync("Continue");
+            cut.WaitForAssertion(() => Assert.Contains($"the email sent to {email}", cut.Markup));
+        }
+
+        Assert.Equal(emails, a.Ctx.JSInterop.Invocations["firebase.signinWithEmailLink"].Select(i => (string)i.Arguments[0]!));
+    }
+
     [Theory]
     [InlineData("{new}@example.com", true, "", "Token verification can only be skipped for the review account")]
     [InlineData("someone@nowhere.org", false, "", "This email address has not been invited")]
@@ -192,10 +211,23 @@ public class RuleTests(StubFixture stub, ExpiringStubFixture expiring)
         var cut = reloaded.Ctx.Render<ChatPage>();
         string[] Loaded() => reloaded.App.MessageContainer["2125550123"].Messages.Select(m => m.Id).Order().ToArray();
 
+        int ScrolledDown() => reloaded.Ctx.JSInterop.Invocations["chatMessagesScrollDown"].Count;
+
         cut.WaitForAssertion(() => Assert.Equal(Enumerable.Range(6, 20).Select(i => $"h{i}").Order(), Loaded()));
+        cut.WaitForAssertion(() => Assert.Equal(2, ScrolledDown())); // after the first load, and after its render
         await cut.InvokeAsync(() => cut.Instance.OnTopScroll());
         cut.WaitForAssertion(() => Assert.Equal(25, Loaded().Length));
+        cut.WaitForAssertion(() => Assert.Contains("text 1.", cut.Markup));
         Assert.True(cut.Markup.IndexOf("text 1.", StringComparison.Ordinal) < cut.Markup.IndexOf("text 25.", StringComparison.Ordinal));
+        Assert.Equal(2, ScrolledDown());
+
+        // A message that arrives while older ones are fetched stays.
+        await a.Api.SendMessageAsync(new Message("h0", shop.Ref, MessageDirection.Outgoing, "text 0.", start));
+        var repository = reloaded.Get<MessageRepository>();
+        var fetching = repository.MakeSureWindowLoaded(reloaded.App.MessageContainer["2125550123"], 26);
+        repository.AddMessages([new Message("h26", shop.Ref, MessageDirection.Incoming, "text 26.", Now)]);
+        await fetching;
+        Assert.Equal(Enumerable.Range(0, 27).Select(i => $"h{i}").Order(), Loaded());
     }
 
     [Fact]

@@ -245,7 +245,7 @@ namespace Fenrilin.Api
 				var response = await Contracts.ApiRoutes.GetUserIdByNumber.SendAsync(_httpClient, new Contracts.ApiRoutes.GetUserIdByNumber.Request(number));
 				return response.UserId;
 			}
-			catch (Exception)
+			catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)
 			{
 				return null;
 			}

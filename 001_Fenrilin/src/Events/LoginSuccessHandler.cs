@@ -139,8 +139,8 @@ public record LoginSuccessHandler(
     private void StartClientLogsUploading()
     {
         // Logs are batched every 30 seconds, and empty batches are dropped. Disposing detaches the
-        // LogAdded handler.
-        Observable
+        // LogAdded handler; a log out disposes it, so each login uploads once.
+        var uploading = Observable
             .Create<Api.Contracts.ClientLogEntry>(observer =>
             {
                 InMemoryLoggingProvider.InMemoryLogger.LogAdded +=
@@ -159,5 +159,11 @@ public record LoginSuccessHandler(
                     new UploadClientLogsCommand(buffer.ToArray())
                 )
             );
+        IDisposable? loggedOut = null;
+        loggedOut = Mediator.On<UserLoggedOutCommand>(_ =>
+        {
+            uploading.Dispose();
+            loggedOut?.Dispose();
+        });
     }
 }

@@ -21,7 +21,7 @@ public static class SynchronizationHelpers
                 {
                     await action.Invoke();
                 }
-            });
+            }).Unwrap();
         };
     }
 

@@ -100,7 +100,10 @@ public class MessageRepository
             // needed, so unchanged windows cause no state update.
             if (window != newWindow)
             {
-                _app.UpdateState(state => state with {MessageContainer = state.MessageContainer.UpdateWindow(newWindow)});
+                // The fetched messages are added to the window as it is now, so messages that arrived
+                // while they were fetched stay.
+                _app.UpdateState(state => state with {MessageContainer = state.MessageContainer.UpdateWindow(
+                    state.MessageContainer[window.ConversationReference].AddMessages(newWindow.Messages.Except(window.Messages).ToList()))});
             }
         }
         catch (Exception exception)

@@ -20,7 +20,7 @@ public record MessageWindow(
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(ConversationReference, Messages, Size);
+        return HashCode.Combine(ConversationReference, Messages.Count, Size);
     }
 
     /// <summary>

@@ -41,12 +41,12 @@ public class UserStateRepository : EventAggregateRepository<UserState>
 	/// </summary>
 	public async Task<ConversationInfo> AddConversation(UserRecord userRecord, string name, string phoneNumber)
 	{
-		// An empty user id means the number is not registered, so the conversation is keyed by the
+		// A missing or empty user id means the number is not registered, so the conversation is keyed by the
 		// phone number as an external number.
 		var userId = await _api.GetUserIdByNumber(phoneNumber);
 
-		var conversationType = userId is not null ? ConversationType.User : ConversationType.ExternalNumber;
-		var conversationReference = userId is not null ? userId : phoneNumber;
+		var conversationType = !string.IsNullOrEmpty(userId) ? ConversationType.User : ConversationType.ExternalNumber;
+		var conversationReference = !string.IsNullOrEmpty(userId) ? userId : phoneNumber;
 		var conversationRef = new ConversationRef(conversationType, conversationReference);
 
 		userRecord = await UpdateUserRecord(userRecord, user =>

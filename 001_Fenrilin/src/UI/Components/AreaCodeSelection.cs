@@ -28,9 +28,8 @@ public class AreaCodeSelection : ComponentBase
         builder.AddMarkupContent(3, "<div class=\"text-center\">\n        To specify a specific area code, enter it below. To have an area code randomly selected for you, leave it empty.\n    </div>\n");
 
         builder.OpenElement(4, "input");
-        // oninput runs on every keystroke, but AreaCode only changes through the onchange binder.
-        // Validation therefore sees the value from the last committed change.
-        builder.AddAttribute(5, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, ValidateAreaCode));
+        // oninput runs on every keystroke and takes the typed value, so validation sees it at once.
+        builder.AddAttribute(5, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { AreaCode = (string)e.Value!; ValidateAreaCode(); }));
         // The red background appears only while _validationSuccess is false.
         builder.AddAttribute(6, "class", (_validationSuccess ? "" : "bg-red-400") + " w-[74%] placeholder:text-xs px-4 py-2 rounded-lg font-medium text-gray-600 border border-gray-600");
         builder.AddAttribute(7, "type", "text");

@@ -13,7 +13,7 @@ namespace Fenrilin.UI.Components;
 /// Sign-up dialog offering Premium and two free tiers. The free tiers swap order at random per
 /// instance, and the Premium price shown is derived from the yearly subscription price.
 /// </summary>
-public class PrefferedTierQuestionnaireDialog : ComponentBase
+public class PrefferedTierQuestionnaireDialog : ComponentBase, IDisposable
 {
     private const string PremiumArticleUrl = "https://support.textapp.example/kb/article/606-what-are-the-benefits-to-upgrading-to-premium/";
     private const string FreeTiersArticleUrl = "https://support.textapp.example/kb/article/637-what-is-the-difference-between-ad-free-and-anonymous/";
@@ -191,6 +191,11 @@ public class PrefferedTierQuestionnaireDialog : ComponentBase
         RefreshSubscriptionPrice(settings);
         _app.SubscriptionSettingsChanged -= OnSubscriptionSettingsChanged;
     }
+
+    /// <summary>
+    /// A dialog closed before any notification came unsubscribes here.
+    /// </summary>
+    public void Dispose() => _app.SubscriptionSettingsChanged -= OnSubscriptionSettingsChanged;
     
     /// <summary>
     /// A yearly price of zero counts as "not loaded" and falls back to 7.95. Otherwise it is yearly

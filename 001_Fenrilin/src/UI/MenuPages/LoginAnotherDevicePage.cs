@@ -69,12 +69,14 @@ namespace Fenrilin.UI.MenuPages
         }
 
         /// <summary>
-        /// The awaited handler lets Blazor re-render once the code arrives. Nothing here catches a
-        /// failure, and the code is never cleared after the five minutes shown in the text.
+        /// The awaited handler lets Blazor re-render once the code arrives. The code is cleared after
+        /// the five minutes shown in the text, which brings the button back. Nothing here catches a
+        /// failure.
         /// </summary>
         private async Task ReceiveLoginCode()
         {
             _loginCode = await ExternalLoginService.GetLoginCodeAsync();
+            _ = Task.Delay(TimeSpan.FromMinutes(5)).ContinueWith(_ => InvokeAsync(() => { _loginCode = null!; StateHasChanged(); }));
         }
     }
 }

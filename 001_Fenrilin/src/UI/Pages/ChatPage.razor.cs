@@ -670,13 +670,13 @@ namespace Fenrilin.UI.Pages
             // the render loop see the same sequence.
             var toRender = MessageWindow.Messages.OrderBy(m => m.Timestamp).ToArray();
 
-            // This runs on every render. The auto-scroll flag is set only when the ordered message
-            // list differs from the last rendered one, so re-renders for menus, dialogs or typing
-            // leave the scroll position alone. The SequenceEqual check uses Message equality, so
-            // it depends on how Message defines equality.
+            // This runs on every render. The auto-scroll flag is set only when the newest message
+            // differs from the last rendered one, so re-renders for menus, dialogs or typing, and
+            // older messages loaded on a scroll up, leave the scroll position alone. The checks use
+            // Message equality, so they depend on how Message defines equality.
             if (!_mostRecentlyRenderedMessages.SequenceEqual(toRender))
             {
-                _messagesChanged = true;
+                _messagesChanged |= !Equals(_mostRecentlyRenderedMessages.LastOrDefault(), toRender.LastOrDefault());
                 _mostRecentlyRenderedMessages = toRender;
             }
 

@@ -209,7 +209,6 @@ public class ChatSettingsPage : FenrilinPage<ChatSettingsState>
             StateHasChanged();
             await _userStateRepository.BlockConversation(App.State.User, State.Conversation.Ref);
             App.NavigateTo<RecentChatsState>();
-            App.NavigateTo<RecentChatsState>();
         }
         catch (Exception)
         {

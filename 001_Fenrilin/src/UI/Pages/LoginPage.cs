@@ -61,6 +61,7 @@ public class LoginPage : FenrilinPage<LoginState>
     private static bool _questionnaryDisplayedInThisSession;
     private ElementReference _continueButton;
     private DateTime _lastLoginAttempt = DateTime.MinValue;
+    private string _lastLoginEmail = "";
 
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
@@ -276,7 +277,7 @@ public class LoginPage : FenrilinPage<LoginState>
             return;
         }
         
-        if (_lastLoginAttempt.AddSeconds(60) < DateTime.Now)
+        if (_lastLoginAttempt.AddSeconds(60) < DateTime.Now || _userEmail.Trim(' ') != _lastLoginEmail)
         {
             if (string.IsNullOrWhiteSpace(_userEmail))
                 return;
@@ -309,6 +310,7 @@ public class LoginPage : FenrilinPage<LoginState>
             await _auth.SignInWithEmailAndLink(_userEmail, returnUri);
             
             _lastLoginAttempt = DateTime.Now;
+            _lastLoginEmail = _userEmail;
         }
 
         _dialogService.ShowMessage($"From your mobile device, please tap on the link in the email sent to {_userEmail}. Tap [nav=\"https://support.example/kb/article/616-how-do-i-log-in/\"]here[/nav] to visit [nav=\"https://support.example/kb/article/616-how-do-i-log-in/\"]Fenrilin Support[/nav] if you are having problems.");

@@ -185,6 +185,7 @@ public class StartChatPage : FenrilinPage<StartChatState>
         catch (Exception e)
         {
             _logger.LogError(e, "Creating new chat failed");
+            _dialogService.ShowError("Creating new chat failed");
         }
     }
 

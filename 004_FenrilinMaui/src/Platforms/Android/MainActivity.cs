@@ -52,6 +52,7 @@ public class MainActivity : MauiAppCompatActivity, IOnSuccessListener
     private MessageRepository? _messageRepository;
     private INavigationService? _navigationService;
     private FenrilinSettings? _settings;
+    private IDisposable? _loginSuccessSubscription;
     
     private const int PICK_ACCOUNT_REQUEST = 16;
     
@@ -68,7 +69,7 @@ public class MainActivity : MauiAppCompatActivity, IOnSuccessListener
         
         _logger.LogInformation("MainActivity");
 
-        _mediator.On<LoginSuccessEvent>(_ => FirebaseMessaging.Instance.GetToken().AddOnSuccessListener(this));
+        _loginSuccessSubscription = _mediator.On<LoginSuccessEvent>(_ => FirebaseMessaging.Instance.GetToken().AddOnSuccessListener(this));
 
         base.OnCreate(savedInstanceState);
 
@@ -81,6 +82,14 @@ public class MainActivity : MauiAppCompatActivity, IOnSuccessListener
         VersionTracking.Track();
 
         _fenrilinApp.IsInForeground = true;
+    }
+
+    protected override void OnDestroy()
+    {
+        _loginSuccessSubscription?.Dispose();
+        AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+
+        base.OnDestroy();
     }
 
     private void CreateNotificationChannel()
@@ -181,6 +190,10 @@ public class MainActivity : MauiAppCompatActivity, IOnSuccessListener
         }
     }
     
+    /// <summary>
+    /// Any app can start this exported activity, so only the commands meant to arrive from a
+    /// notification are read: every "$type" must name one.
+    /// </summary>
     private static bool ReferencesOnlyAppTypes(JToken token)
     {
         var tokens = token is JContainer container ? container.DescendantsAndSelf() : [token];
@@ -191,6 +204,10 @@ public class MainActivity : MauiAppCompatActivity, IOnSuccessListener
 
             var typeName = ((string)property.Value!).Split(',')[0].Trim();
             if (!typeName.StartsWith("Fenrilin.", StringComparison.Ordinal) || typeName.Contains("[["))
+                return false;
+
+            var type = Type.GetType((string)property.Value!);
+            if (!typeof(ISystemNotificationCommand).IsAssignableFrom(type) && !typeof(INavigationCommand).IsAssignableFrom(type))
                 return false;
         }
 
