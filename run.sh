@@ -3,8 +3,8 @@
 # Ctrl+C stops both.
 set -e
 cd "$(dirname "$0")"
-(cd 006_FenrilinWeb && [ -d node_modules ] || npm install --no-audit --no-fund)
+(cd Fenrilin.Web && [ -d node_modules ] || npm install --no-audit --no-fund)
 dotnet run --project stubs/FenrilinApiStub &
 stub=$!
 trap 'kill $stub' EXIT
-dotnet run --project 006_FenrilinWeb -- --urls http://127.0.0.1:5000
+dotnet run --project Fenrilin.Web -- --urls http://127.0.0.1:5000

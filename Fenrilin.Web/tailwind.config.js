@@ -1,5 +1,5 @@
 module.exports = {
-  content: ['../001_Fenrilin/src/**/*.cs', './wwwroot/index.html'],
+  content: ['../Fenrilin/src/**/*.cs', './wwwroot/index.html'],
   theme: {
     extend: {
       colors: { 'orange-light': '#FEBB46', 'orange-dark': '#F78380' },
