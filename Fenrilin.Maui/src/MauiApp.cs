@@ -5,7 +5,7 @@ namespace Fenrilin.Maui;
 
 /// <summary>
 /// The MAUI application: its one window shows a page holding the Blazor WebView, which loads
-/// wwwroot/index.html and renders 001's root component into its "#app" element.
+/// wwwroot/index.html and renders the Fenrilin project's root component into its "#app" element.
 /// </summary>
 public class MauiApp : Application
 {
