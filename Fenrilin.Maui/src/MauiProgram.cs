@@ -106,7 +106,7 @@ public static class MauiProgram
 
       // Resolved only after Build, because services registered above must be available to the
       // initializer.
-      var provider = App.Services.GetService<FenrilinInitializer>();
+      var initializer = App.Services.GetService<FenrilinInitializer>();
 
       Fenrilin.Api.Contracts.Enums.DevicePlatform platform;
       switch (DeviceInfo.Current.Platform.ToString())
@@ -123,7 +123,7 @@ public static class MauiProgram
             break;
       }
 
-      provider.Start(platform, false, VersionTracking.IsFirstLaunchEver);
+      initializer.Start(platform, false, VersionTracking.IsFirstLaunchEver);
 
       #endregion
 
@@ -148,14 +148,14 @@ public static class MauiProgram
       using var entry = FileSystem.OpenAppPackageFileAsync("env-config.json").Result;
       using var reader = new StreamReader(entry);
 
-      var e = JsonConvert.DeserializeObject<FenrilinSettings>(reader.ReadToEnd());
+      var settings = JsonConvert.DeserializeObject<FenrilinSettings>(reader.ReadToEnd());
 
       // Paths are set after deserializing, so any values for these fields in the config file are
       // overwritten with app-local locations.
-      e.LocalDatabasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "db.sqlite");
-      e.WebRootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "wwwroot");
-      e.DefaultProfile = "";
+      settings.LocalDatabasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "db.sqlite");
+      settings.WebRootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "wwwroot");
+      settings.DefaultProfile = "";
 
-      return e;
+      return settings;
    }
 }
