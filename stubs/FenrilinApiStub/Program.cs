@@ -141,7 +141,7 @@ public static class Program
             Json(store.SendMessage(UserId(context), (await Read<MessageResend.MessageResendRequest>(context.Request)).Message, resend: true)));
         user.MapPost(UploadMediaBlob.Route, async (HttpContext context, Store store) =>
         {
-            var file = (await context.Request.ReadFormAsync()).Files["File"] ?? throw new StubException(400, "The form has no File part");
+            var file = (await context.Request.ReadFormAsync()).Files["File"] ?? throw new StubException(StatusCodes.Status400BadRequest, "The form has no File part");
             using var content = new MemoryStream();
             await file.CopyToAsync(content);
             var id = store.StoreMedia(content.ToArray(), file.ContentType);

@@ -80,7 +80,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
     {
         if (!MailAddress.TryCreate(email, out _))
         {
-            throw new StubException(400, "Invalid email address");
+            throw new StubException(StatusCodes.Status400BadRequest, "Invalid email address");
         }
 
         var code = NewToken();
@@ -116,7 +116,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
         {
             if (!_signInCodes.TryGetValue(code, out var signIn) || signIn.Used || signIn.Expires < DateTime.UtcNow)
             {
-                throw new StubException(400, "The sign-in link is invalid, expired or already used");
+                throw new StubException(StatusCodes.Status400BadRequest, "The sign-in link is invalid, expired or already used");
             }
 
             _signInCodes[code] = signIn with { Used = true };
@@ -140,7 +140,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
     {
         if (string.IsNullOrWhiteSpace(request.AppInstanceId))
         {
-            throw new StubException(400, "AppInstanceId is required");
+            throw new StubException(StatusCodes.Status400BadRequest, "AppInstanceId is required");
         }
 
         lock (_lock) _appInstances[request.AppInstanceId] = request.DevicePlatform;
@@ -210,7 +210,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
         {
             if (refreshToken == null || !_refreshTokens.Remove(refreshToken, out var old))
             {
-                throw new StubException(401, "Unknown or revoked refresh token");
+                throw new StubException(StatusCodes.Status401Unauthorized, "Unknown or revoked refresh token");
             }
 
             _accessTokens.Remove(old.AccessToken);
@@ -307,7 +307,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             var events = _events[userId];
             if (version != events.Count)
             {
-                throw new StubException(409, $"The event stream is at version {events.Count}, not {version}");
+                throw new StubException(StatusCodes.Status409Conflict, $"The event stream is at version {events.Count}, not {version}");
             }
 
             events.AddRange(pushed);
@@ -333,12 +333,12 @@ public class Store(StubSettings settings, ILogger<Store> logger)
         var products = settings.SubscriptionSettings;
         if (request.ProductName != products.MonthlySubscriptionProductId && request.ProductName != products.YearlySubscriptionProductId)
         {
-            throw new StubException(400, $"Unknown product '{request.ProductName}'");
+            throw new StubException(StatusCodes.Status400BadRequest, $"Unknown product '{request.ProductName}'");
         }
 
         if (string.IsNullOrWhiteSpace(request.PurchaseToken) || request.ExpirationDate <= request.SubscriptionDate)
         {
-            throw new StubException(400, "A purchase needs a token and an expiration after its date");
+            throw new StubException(StatusCodes.Status400BadRequest, "A purchase needs a token and an expiration after its date");
         }
 
         lock (_lock)
@@ -360,7 +360,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
 
     public string GetUserIdByNumber(string number)
     {
-        lock (_lock) return HolderOf(NormalizeNumber(number)) ?? throw new StubException(404, "No user holds this number");
+        lock (_lock) return HolderOf(NormalizeNumber(number)) ?? throw new StubException(StatusCodes.Status404NotFound, "No user holds this number");
     }
 
     /// <summary>
@@ -375,7 +375,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             var record = _records[userId];
             if (!record.HasValidSubscription && _numberUsers.ContainsValue(userId))
             {
-                throw new StubException(403, "Free accounts get a new number through the free number request");
+                throw new StubException(StatusCodes.Status403Forbidden, "Free accounts get a new number through the free number request");
             }
 
             string number;
@@ -385,7 +385,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
                 if (number.Length != 10 || record.UserState.PhoneNumbers.Contains(number)
                     || (_numberUsers.TryGetValue(number, out var user) && user != userId))
                 {
-                    throw new StubException(409, "This number is not available");
+                    throw new StubException(StatusCodes.Status409Conflict, "This number is not available");
                 }
             }
             else
@@ -418,7 +418,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             var record = _records[userId];
             if (record.UserState.PhoneNumbers.Any())
             {
-                throw new StubException(409, "The account already has a number");
+                throw new StubException(StatusCodes.Status409Conflict, "The account already has a number");
             }
 
             if (record.FreeNumberRequestDate == null)
@@ -440,20 +440,20 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             var record = _records[userId];
             if (record.UsedContactSharingToGetFreeNumber)
             {
-                throw new StubException(409, "Contact sharing was already used");
+                throw new StubException(StatusCodes.Status409Conflict, "Contact sharing was already used");
             }
 
             var shared = (emails ?? []).Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim())
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (shared.Count < settings.ContactSharingMinimumEmails)
             {
-                throw new StubException(400, $"At least {settings.ContactSharingMinimumEmails} distinct email addresses are needed");
+                throw new StubException(StatusCodes.Status400BadRequest, $"At least {settings.ContactSharingMinimumEmails} distinct email addresses are needed");
             }
 
             number = NormalizeNumber(number ?? "");
             if (!_numberUsers.TryGetValue(number, out var user) || user != userId || record.UserState.PhoneNumbers.Contains(number))
             {
-                throw new StubException(409, "The number is not one of the account's past numbers");
+                throw new StubException(StatusCodes.Status409Conflict, "The number is not one of the account's past numbers");
             }
 
             _invitedEmails.UnionWith(shared);
@@ -473,7 +473,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
     {
         if (string.IsNullOrWhiteSpace(message?.Id) || message.ConversationRef == null)
         {
-            throw new StubException(400, "A message needs an Id and a ConversationRef");
+            throw new StubException(StatusCodes.Status400BadRequest, "A message needs an Id and a ConversationRef");
         }
 
         lock (_lock)
@@ -482,13 +482,13 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             var existing = messages.FindIndex(m => m.Id == message.Id);
             if (existing >= 0 && (!resend || messages[existing].Status is MessageStatus.Sent or MessageStatus.Delivered))
             {
-                throw new StubException(409, "This message was already sent");
+                throw new StubException(StatusCodes.Status409Conflict, "This message was already sent");
             }
 
             var sender = _records[userId];
             if (!sender.TryGetConversation(message.ConversationRef, out var conversation))
             {
-                throw new StubException(404, $"Conversation {message.ConversationRef} not found");
+                throw new StubException(StatusCodes.Status404NotFound, $"Conversation {message.ConversationRef} not found");
             }
 
             var (recipientId, from) = FindRecipient(sender, message.ConversationRef);
@@ -496,7 +496,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             var cost = existing >= 0 ? 0 : message.GetMessageCost(sender);
             if (cost > sender.SegmentCount)
             {
-                throw new StubException(403, "No free messages left until the next reset");
+                throw new StubException(StatusCodes.Status403Forbidden, "No free messages left until the next reset");
             }
 
             var hasMedia = message.MediaUrls is { Length: > 0 };
@@ -623,10 +623,10 @@ public class Store(StubSettings settings, ILogger<Store> logger)
             case ConversationType.User:
                 return _records.ContainsKey(to.Reference)
                     ? (to.Reference, new ConversationRef(ConversationType.User, sender.UserId))
-                    : throw new StubException(404, "No such user");
+                    : throw new StubException(StatusCodes.Status404NotFound, "No such user");
             case ConversationType.ExternalNumber:
                 var senderNumber = sender.UserState.PhoneNumbers.FirstOrDefault()
-                                   ?? throw new StubException(403, "The account has no number to send from");
+                                   ?? throw new StubException(StatusCodes.Status403Forbidden, "The account has no number to send from");
                 var holder = HolderOf(NormalizeNumber(to.Reference));
                 return holder == null ? (null, null) : (holder, new ConversationRef(ConversationType.ExternalNumber, senderNumber));
             default:
@@ -754,7 +754,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
     {
         if (!IsValidAreaCode(areaCode))
         {
-            throw new StubException(400, "An area code is three digits");
+            throw new StubException(StatusCodes.Status400BadRequest, "An area code is three digits");
         }
 
         while (true)
@@ -808,7 +808,7 @@ public class Store(StubSettings settings, ILogger<Store> logger)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
-            throw new StubException(400, $"{name} is required");
+            throw new StubException(StatusCodes.Status400BadRequest, $"{name} is required");
         }
     }
 
