@@ -29,9 +29,9 @@ internal static class Sender
         return response;
     }
     
-    public static async Task<T> SendFileAsync<T>(HttpClient client, string requestUri, string filename, string fileName, string contentType)
+    public static async Task<T> SendFileAsync<T>(HttpClient client, string requestUri, string filePath, string fileName, string contentType)
     {
-        T? response = JsonConvert.DeserializeObject<T>(await SendFileAsync(client, requestUri, filename, fileName, contentType));
+        T? response = JsonConvert.DeserializeObject<T>(await SendFileAsync(client, requestUri, filePath, fileName, contentType));
         if (response == null)
         {
             throw new InvalidOperationException("Couldn't deserialize response");
@@ -56,14 +56,14 @@ internal static class Sender
     }
     
     /// <summary>
-    /// filename is the path opened on disk, while fileName is the name reported in the "File" form
+    /// filePath is the path opened on disk, while fileName is the name reported in the "File" form
     /// part. The stream stays open until the upload has finished.
     /// </summary>
-    public static async Task<string> SendFileAsync(HttpClient client, string requestUri, string filename, string fileName, string contentType)
+    public static async Task<string> SendFileAsync(HttpClient client, string requestUri, string filePath, string fileName, string contentType)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, requestUri);
         using MultipartFormDataContent content = new();
-        await using FileStream stream = new(filename, FileMode.Open);
+        await using FileStream stream = new(filePath, FileMode.Open);
         var fileContent = new StreamContent(stream);
         // Parse throws a FormatException on a malformed media type before any request is sent.
         fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
