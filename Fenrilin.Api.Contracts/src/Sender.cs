@@ -61,14 +61,12 @@ internal static class Sender
     /// </summary>
     public static async Task<string> SendFileAsync(HttpClient client, string requestUri, string filePath, string fileName, string contentType)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, requestUri);
         using MultipartFormDataContent content = new();
         await using FileStream stream = new(filePath, FileMode.Open);
         var fileContent = new StreamContent(stream);
         // Parse throws a FormatException on a malformed media type before any request is sent.
         fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
         content.Add(fileContent, "File", fileName);
-        request.Content = content;
         HttpResponseMessage response = await client.PostAsync(requestUri, content);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync();
