@@ -50,14 +50,14 @@ public record PullIncomingMessagesHandler(
                 Logger.LogDebug("Received new messages ('{NewMessageCount}')", syncMessagesResponse.NewMessages.Count);
             }
 
-            var messageContainers = syncMessagesResponse.NewMessages;
+            var newMessages = syncMessagesResponse.NewMessages;
             // This is awaited so the notification is raised only after the messages have been
             // applied.
-            await Mediator.SendAndWait(new ApplyIncomingMessagesCommand(messageContainers));
+            await Mediator.SendAndWait(new ApplyIncomingMessagesCommand(newMessages));
 
-            if (pullIncomingMessagesCommand.ShowNewMessagesNotification && messageContainers.Count > 0)
+            if (pullIncomingMessagesCommand.ShowNewMessagesNotification && newMessages.Count > 0)
             {
-                ShowNewMessagesNotification(messageContainers);
+                ShowNewMessagesNotification(newMessages);
             }
         }
         catch (Exception ex)
@@ -69,9 +69,9 @@ public record PullIncomingMessagesHandler(
     /// <summary>
     /// Only the first message is considered. The rest raise no notification.
     /// </summary>
-    private void ShowNewMessagesNotification(IReadOnlyList<Api.Contracts.Message> messageContainers)
+    private void ShowNewMessagesNotification(IReadOnlyList<Api.Contracts.Message> newMessages)
     {
-        var firstMessage = messageContainers[0];
+        var firstMessage = newMessages[0];
         var conversationReference = firstMessage.ConversationRef.Reference;
 
         HandleFirstMessageFromSupport(conversationReference, firstMessage);
