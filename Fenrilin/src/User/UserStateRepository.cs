@@ -139,10 +139,10 @@ public class UserStateRepository : EventAggregateRepository<UserState>
 	/// times (i from 3 down to 0); if every attempt conflicts, the last server record is returned
 	/// without the change and without notifying the mediator.
 	/// </summary>
-	public async Task<UserRecord> UpdateUserRecord(UserRecord userState, Func<UserRecord, UserRecord> mutate)
+	public async Task<UserRecord> UpdateUserRecord(UserRecord userRecord, Func<UserRecord, UserRecord> mutate)
 	{
 		// A record without a user id cannot be saved, so this fails before any API call is made.
-		if(string.IsNullOrWhiteSpace(userState.UserId))
+		if(string.IsNullOrWhiteSpace(userRecord.UserId))
 		{
 			throw new InvalidOperationException("Invalid user record");
 		}
@@ -151,23 +151,23 @@ public class UserStateRepository : EventAggregateRepository<UserState>
 		{
 			// The mutation runs again on every attempt, so it must work from whatever record it is
 			// given rather than from values captured earlier.
-			userState = mutate(userState);
+			userRecord = mutate(userRecord);
 
-			var result = await _api.UpdateUserRecordAsync(userState);
+			var result = await _api.UpdateUserRecordAsync(userRecord);
 			if(result.IsConflict)
 			{
-				userState = result.UserRecord;
+				userRecord = result.UserRecord;
 			}
 			else
 			{
 				// Other listeners are told about the new record only after the server has accepted
 				// it, and the caller waits for them to finish before it gets the record back.
-				await _mediator.SendAndWait(new UpdateUserRecordState(userState));
-				return userState;
+				await _mediator.SendAndWait(new UpdateUserRecordState(userRecord));
+				return userRecord;
 			}
 		}
 
-		return userState;
+		return userRecord;
 	}
 
 	private async Task<UserState> ExecuteAndSave(int userProfileId, Func<UserState, UserState> transform)
