@@ -141,8 +141,7 @@ namespace Fenrilin.Api
 
 		public async Task<UpdateUserRecordResponse> UpdateUserRecordAsync(UserRecord userRecord)
 		{
-			var response = await UpdateUserRecord.SendAsync(_httpClient, userRecord);
-			return response;
+			return await UpdateUserRecord.SendAsync(_httpClient, userRecord);
 		}
 
 		/// <summary>
@@ -157,8 +156,7 @@ namespace Fenrilin.Api
 
 		public async Task<SyncMessagesResponse> PullIncomingMessagesAsync(SyncMessagesRequest syncMessagesRequest)
 		{
-			var response = await Contracts.ApiRoutes.SyncMessages.PullIncomingMessagesAsync(_httpClient, syncMessagesRequest);
-			return response;
+			return await Contracts.ApiRoutes.SyncMessages.PullIncomingMessagesAsync(_httpClient, syncMessagesRequest);
 		}
 
 		public void SetApiTokens(string apiKey, string refreshKey)
@@ -200,8 +198,7 @@ namespace Fenrilin.Api
 
 		public async Task<UserStateResponse> PullUserStateEventsAsync(int minimumVersion)
 		{
-			var response = await Contracts.ApiRoutes.UserState.PullAsync(_httpClient, minimumVersion);
-			return response;
+			return await Contracts.ApiRoutes.UserState.PullAsync(_httpClient, minimumVersion);
 		}
 
 		public async Task PushUserStateEventsAsync(IEnumerable<EventSourcing.EventBase> eventsToPush, int version)
@@ -259,14 +256,12 @@ namespace Fenrilin.Api
 
 		public async Task<CheckEmailResponse> CheckEmail(string email, string appInstanceId, string appVersion)
 		{
-			var authResponse = await Contracts.ApiRoutes.CheckEmail.SendAsync(_httpClient, email, appInstanceId, appVersion);
-			return authResponse;
+			return await Contracts.ApiRoutes.CheckEmail.SendAsync(_httpClient, email, appInstanceId, appVersion);
 		}
 
 		public async Task<InitializeAppResponse> InitializeApp(string appInststanceId, Contracts.Enums.DevicePlatform devicePlatform)
 		{
-			var response = await ApiRoutes.InitializeApp.SendAsync(_httpClient, new InitializeAppRequest(appInststanceId, devicePlatform));
-			return response;
+			return await ApiRoutes.InitializeApp.SendAsync(_httpClient, new InitializeAppRequest(appInststanceId, devicePlatform));
 		}
 
 		public async Task ContactSharingToGetFreeNumber(string[] emails, string number)
