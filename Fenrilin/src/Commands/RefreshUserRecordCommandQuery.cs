@@ -18,9 +18,7 @@ public record RefreshUserRecordHandler(IApiService Api, UserStateRepository User
         {
             Logger.LogInformation("Retrieving user record");
 
-            var userRecord = await Api.GetUserRecordAsync();
-
-            var newUserRecord = userRecord;
+            var newUserRecord = await Api.GetUserRecordAsync();
 
             Apply(App, newUserRecord);
 
