@@ -69,13 +69,11 @@ public record MessageWindow(
             return this;
         }
 
-        var updatedWindow = this with
+        return this with
         {
             Messages = Messages.RemoveAt(messageIndex),
             Size = Size - 1
         };
-
-        return updatedWindow;
     }
 
     /// <summary>
