@@ -259,9 +259,9 @@ namespace Fenrilin.Api
 			return await Contracts.ApiRoutes.CheckEmail.SendAsync(_httpClient, email, appInstanceId, appVersion);
 		}
 
-		public async Task<InitializeAppResponse> InitializeApp(string appInststanceId, Contracts.Enums.DevicePlatform devicePlatform)
+		public async Task<InitializeAppResponse> InitializeApp(string appInstanceId, Contracts.Enums.DevicePlatform devicePlatform)
 		{
-			return await ApiRoutes.InitializeApp.SendAsync(_httpClient, new InitializeAppRequest(appInststanceId, devicePlatform));
+			return await ApiRoutes.InitializeApp.SendAsync(_httpClient, new InitializeAppRequest(appInstanceId, devicePlatform));
 		}
 
 		public async Task ContactSharingToGetFreeNumber(string[] emails, string number)

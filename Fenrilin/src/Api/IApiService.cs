@@ -34,7 +34,7 @@ namespace Fenrilin.Api
 		Task<string> GetUserIdByNumber(string number);
 		Task ResendMessageAsync(Contracts.Message message);
 		Task<CheckEmailResponse> CheckEmail(string email, string appInstanceId, string appVersion);
-		Task<InitializeAppResponse> InitializeApp(string appInststanceId, Contracts.Enums.DevicePlatform devicePlatform);
+		Task<InitializeAppResponse> InitializeApp(string appInstanceId, Contracts.Enums.DevicePlatform devicePlatform);
 		Task ContactSharingToGetFreeNumber(string[] emails, string number);
 		Task UploadClientLogs(IReadOnlyList<ClientLogEntry> logs);
 		Task<SubscriptionSettings> GetSubscriptionSettingsAsync();
