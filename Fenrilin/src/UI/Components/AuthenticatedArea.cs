@@ -35,7 +35,7 @@ public class AuthenticatedArea : ComponentBase, IDisposable
         base.OnInitialized();
     }
     
-    private void AppChanged(FenrilinState arg1, FenrilinState arg2)
+    private void AppChanged(FenrilinState old, FenrilinState current)
     {
         // InvokeAsync moves the re-render onto the renderer's dispatcher, since app-state handlers
         // can fire outside it.

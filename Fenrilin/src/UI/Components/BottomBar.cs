@@ -58,7 +58,7 @@ public class BottomBar : ComponentBase, IDisposable
         _app.NavigateTo<StartChatState>();
     }
 
-    private void OnPageChanged(PageState obj)
+    private void OnPageChanged(PageState pageState)
     {
         // CurrentPageChanged may fire off the render dispatcher, hence InvokeAsync.
         InvokeAsync(StateHasChanged);

@@ -523,11 +523,11 @@ namespace Fenrilin.UI.Pages
             Mediator.Send(new InitiateMediaMessageCommand(attachedMedia, State.Conversation));
         }
 
-        private async Task OnKeyDown(KeyboardEventArgs obj)
+        private async Task OnKeyDown(KeyboardEventArgs e)
         {
             // Every Enter sends the message, and there is no modifier check, so Shift+Enter sends
             // as well.
-            if (obj.Key == "Enter")
+            if (e.Key == "Enter")
             {
                 await SendMessage();
             }

@@ -200,7 +200,7 @@ public class LoginPage : FenrilinPage<LoginState>
         });
 
         _userEmail = App.State.PhoneAccountEmail; //First time initialize from phone cache
-        SubscribeToAppState((a, state) =>
+        SubscribeToAppState((old, state) =>
         {
             _userEmail = state.PhoneAccountEmail; //and every next on changed event
             InvokeAsync(StateHasChanged);
