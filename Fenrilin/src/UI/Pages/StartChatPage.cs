@@ -162,10 +162,9 @@ public class StartChatPage : FenrilinPage<StartChatState>
             {
                 // Only digits are sent, so the stored number does not depend on how it was typed.
                 var numberDigits = Regex.Replace(_enteredNumber, @"[^\d]", "");
-                var name = _name;
                 conversation = await _userStateRepository.AddConversation(
                     App.State.User,
-                    name,
+                    _name,
                     numberDigits
                 );
 
