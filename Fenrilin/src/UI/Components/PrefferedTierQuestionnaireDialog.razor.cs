@@ -204,7 +204,7 @@ public class PrefferedTierQuestionnaireDialog : ComponentBase, IDisposable
     private void RefreshSubscriptionPrice(SubscriptionSettings settings)
     {
         MinimalMonthlyPrice = settings.YearlySubscriptionPrice == decimal.Zero
-            ? (decimal)7.95
+            ? 7.95m
             : decimal.Round(settings.YearlySubscriptionPrice / 12, 2);
         // Goes through InvokeAsync because the settings event may fire off the renderer's
         // synchronization context.
